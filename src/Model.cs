@@ -30,3 +30,7 @@ public record Access(string Token, Lease Lease, double SavedWall, double SavedUp
 // A saved account: the server address, the username and the password.
 
 public record Account(string Address, string Username, string Password);
+
+// One programme of a channel's guide, with its start and end in Unix seconds.
+
+public record GuideEntry(string Title, string Description, double Start, double End);

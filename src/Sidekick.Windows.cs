@@ -50,9 +50,10 @@ public class MainWindow : Window
     /// generation is bumped when the list is reloaded or refiltered, and selectionGeneration on
     /// every selection. Async results compare these numbers to detect that they are stale.
     /// </summary>
-    private string section = "Home"; private List<Item> current = new(); private bool busy, checking, closed, full; private int generation, selectionGeneration;
+    private string section = "Home"; private List<Item> current = new(); private bool busy, checking, closed, full, unreadable; private int generation, selectionGeneration;
     private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(30) };
     private LibVLCSharp.Shared.LibVLC? vlc; private LibVLCSharp.Shared.MediaPlayer? mediaPlayer; private readonly LibVLCSharp.WPF.VideoView video = new(); private readonly TextBlock placeholder = new();
+    private readonly Slider volume = new() { Width = 80, Minimum = 0, Maximum = 100, Value = 80, Margin = new(6), VerticalAlignment = VerticalAlignment.Center, ToolTip = "Volume" };
     private WindowState priorState; private readonly Thickness normalMargin = new(22, 18, 22, 10);
     /// <summary>
     /// The key separates episodes from other items of the same Kind and Id, so an episode's
@@ -65,7 +66,9 @@ public class MainWindow : Window
         // was saved.
         state = state with { Recent = recentItems.ToList(), Progress = new(progress), Searches = recentSearches.ToList() };
         // A failed save is reported in the status line instead of being thrown, because this is
-        // called from timer ticks and the Closed handler.
+        // called from timer ticks and the Closed handler. Stored state that could not be read is
+        // not overwritten.
+        if (unreadable) return;
         try { Store.Save(state); } catch { status.Text = "Playback history could not be saved."; }
     }
     private void CaptureProgress()
@@ -110,7 +113,6 @@ public class MainWindow : Window
         var playerSurface = new DockPanel(); videoBorder.Child = playerSurface; var controls = new StackPanel { Orientation = Orientation.Horizontal, Background = Panel };
         DockPanel.SetDock(controls, Dock.Bottom); playerSurface.Children.Add(controls);
         controls.Children.Add(Button("▶ / Ⅱ", () => mediaPlayer?.Pause())); controls.Children.Add(Button("□", StopPlayback)); controls.Children.Add(Button("⛶", ToggleFullscreen));
-        var volume = new Slider { Width = 80, Minimum = 0, Maximum = 100, Value = 80, Margin = new(6), VerticalAlignment = VerticalAlignment.Center, ToolTip = "Volume" };
         volume.ValueChanged += (_, _) => { if (mediaPlayer is not null) mediaPlayer.Volume = (int)volume.Value; }; controls.Children.Add(volume);
         placeholder.Text = "▷\n\nChoose something to watch"; placeholder.TextAlignment = TextAlignment.Center; placeholder.Foreground = Ink; placeholder.FontWeight = FontWeights.SemiBold; placeholder.VerticalAlignment = VerticalAlignment.Center; placeholder.IsHitTestVisible = false; video.Content = placeholder; playerSurface.Children.Add(video);
         detail.Margin = new(24, 0, 0, 0); Grid.SetColumn(detail, 1); hero.Children.Add(detail);
@@ -130,18 +132,18 @@ public class MainWindow : Window
         list.Columns.Add(new DataGridTextColumn { Binding = new System.Windows.Data.Binding(nameof(LibraryRow.Now)), Width = new(1.5, DataGridLengthUnitType.Star) });
         list.Columns.Add(new DataGridTextColumn { Binding = new System.Windows.Data.Binding(nameof(LibraryRow.Next)), Width = new(1.5, DataGridLengthUnitType.Star) }); var cellStyle = new Style(typeof(DataGridCell)); cellStyle.Setters.Add(new Setter(DataGridCell.BorderThicknessProperty, new Thickness(0))); cellStyle.Setters.Add(new Setter(DataGridCell.PaddingProperty, new Thickness(8))); cellStyle.Setters.Add(new Setter(DataGridCell.VerticalContentAlignmentProperty, VerticalAlignment.Center)); list.CellStyle = cellStyle;
         list.SelectionChanged += async (_, _) => await SelectDetail(); list.MouseDoubleClick += async (_, _) => await OpenSelected();
-        list.KeyDown += async (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; await OpenSelected(); } }; list.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.VerticalChange != 0) _ = LoadVisibleGuide(); }));
+        list.PreviewKeyDown += async (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; await OpenSelected(); } }; list.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.VerticalChange != 0) _ = LoadVisibleGuide(); }));
         Place(body, list, 3);
         discovery.Content = discoveryContent; Place(body, discovery, 1); Grid.SetRowSpan(discovery, 3);
         status.Text = "Connect your provider in Settings · No content included"; status.Foreground = Brushes.Gray; status.FontSize = 11; status.VerticalAlignment = VerticalAlignment.Center; Place(body, status, 4);
         KeyDown += (_, e) => { if (e.Key == Key.F11) { ToggleFullscreen(); e.Handled = true; } else if (e.Key == Key.Escape && full) { ToggleFullscreen(); e.Handled = true; } };
         // Nothing is loaded unless Store.Load succeeds. A failure leaves the in-memory defaults
-        // and does not write to the store.
-        Loaded += async (_, _) => { try { state = Store.Load(); recentItems.AddRange(state.Recent ?? new()); recentSearches.AddRange(state.Searches ?? new()); foreach (var item in state.Progress ?? new()) progress[item.Key] = item.Value; await Load("Home"); } catch { status.Text = "Saved account could not be opened. Existing data was left unchanged."; } };
+        // and does not write to the store until Connect saves an account.
+        Loaded += async (_, _) => { try { state = Store.Load(); recentItems.AddRange(state.Recent ?? new()); recentSearches.AddRange(state.Searches ?? new()); foreach (var item in state.Progress ?? new()) progress[item.Key] = item.Value; await Load("Home"); } catch { unreadable = true; status.Text = "Saved account could not be opened. Existing data was left unchanged."; } };
         // While a player exists, each 30-second tick saves progress, rechecks access and stops
-        // playback when access is no longer allowed. Guide rows are refreshed whether or not a
-        // player exists.
-        timer.Tick += async (_, _) => { clock.Text = DateTime.Now.ToShortTimeString(); if (mediaPlayer is not null) { CaptureProgress(); SaveHistory(); await Check(); if (!Protocol.Allowed(state.Access, Protocol.Now)) { StopPlayback(); status.Text = "Check your Sidekick access before playback."; } } await LoadVisibleGuide(); }; timer.Start();
+        // playback when access is no longer allowed or the check fails. Guide rows are refreshed
+        // whether or not a player exists.
+        timer.Tick += async (_, _) => { clock.Text = DateTime.Now.ToShortTimeString(); if (mediaPlayer is not null) { CaptureProgress(); SaveHistory(); var allowed = false; try { await Check(); allowed = Protocol.Allowed(state.Access, Protocol.Now); } catch { } if (!allowed) { StopPlayback(); status.Text = "Check your Sidekick access before playback."; } } await LoadVisibleGuide(); }; timer.Start();
         // The generation counters are bumped first so pending guide and detail callbacks discard
         // their results. The view is detached from the player before the player and LibVLC are
         // disposed.
@@ -313,7 +315,7 @@ public class MainWindow : Window
     /// integer division, for example 754,321 becomes 754. Progress for the outgoing item is
     /// captured before Stop, because Stop would otherwise leave no position to record.
     /// </summary>
-    private async Task OpenSelected() { var item = Selected; if (item is null || state.Account is null) return; await Run(async () => { if (item.Kind == "Shows" && !item.Episode) { generation++; current = await api.Episodes(state.Account, item); title.Text = item.Name; search.Text = ""; category.ItemsSource = new[] { new Group("", "All episodes") }; category.SelectedIndex = 0; Filter(); return; } await Check(); if (!Protocol.Allowed(state.Access, Protocol.Now)) throw new InvalidOperationException("Activate this PC in Settings before playback."); if (mediaPlayer is null) { LibVLCSharp.Shared.Core.Initialize(); vlc = new("--no-video-title-show", "--http-user-agent=SidekickPlayerWindows/0.3.0"); mediaPlayer = new(vlc); video.MediaPlayer = mediaPlayer; mediaPlayer.Volume = 80; mediaPlayer.EncounteredError += (_, _) => _ = Dispatcher.BeginInvoke(() => { if (!closed) { StopPlayback(); status.Text = "This video could not be played. Try another item or check your provider."; } }); } CaptureProgress(); mediaPlayer.Stop(); playingItem = item; placeholder.Visibility = Visibility.Collapsed; using var media = new LibVLCSharp.Shared.Media(vlc!, Protocol.Stream(state.Account, item)); if (item.Kind != "TV" && progress.GetValueOrDefault(MediaKey(item)) > 0) media.AddOption(":start-time=" + (progress[MediaKey(item)] / 1_000).ToString(CultureInfo.InvariantCulture)); mediaPlayer.Play(media); recentItems.RemoveAll(i => i.Id == item.Id && i.Kind == item.Kind); recentItems.Insert(0, item); if (recentItems.Count > 40) recentItems.RemoveAt(40); SaveHistory(); status.Text = $"Playing: {item.Name} · F11 Fullscreen"; }); }
+    private async Task OpenSelected() { var item = Selected; if (item is null || state.Account is null) return; await Run(async () => { if (item.Kind == "Shows" && !item.Episode) { generation++; current = await api.Episodes(state.Account, item); title.Text = item.Name; search.Text = ""; category.ItemsSource = new[] { new Group("", "All episodes") }; category.SelectedIndex = 0; Filter(); return; } await Check(); if (!Protocol.Allowed(state.Access, Protocol.Now)) throw new InvalidOperationException("Activate this PC in Settings before playback."); if (mediaPlayer is null) { LibVLCSharp.Shared.Core.Initialize(); vlc = new("--no-video-title-show", "--http-user-agent=SidekickPlayerWindows/0.3.0"); mediaPlayer = new(vlc); video.MediaPlayer = mediaPlayer; mediaPlayer.Volume = (int)volume.Value; mediaPlayer.EncounteredError += (_, _) => _ = Dispatcher.BeginInvoke(() => { if (!closed) { StopPlayback(); status.Text = "This video could not be played. Try another item or check your provider."; } }); } CaptureProgress(); mediaPlayer.Stop(); playingItem = item; placeholder.Visibility = Visibility.Collapsed; using var media = new LibVLCSharp.Shared.Media(vlc!, Protocol.Stream(state.Account, item)); if (item.Kind != "TV" && progress.GetValueOrDefault(MediaKey(item)) > 0) media.AddOption(":start-time=" + (progress[MediaKey(item)] / 1_000).ToString(CultureInfo.InvariantCulture)); mediaPlayer.Play(media); recentItems.RemoveAll(i => i.Id == item.Id && i.Kind == item.Kind); recentItems.Insert(0, item); if (recentItems.Count > 40) recentItems.RemoveAt(40); SaveHistory(); status.Text = $"Playing: {item.Name} · F11 Fullscreen"; }); }
     private void StopPlayback() { CaptureProgress(); SaveHistory(); playingItem = null; mediaPlayer?.Stop(); placeholder.Visibility = Visibility.Visible; }
     private void ToggleFullscreen()
     {
@@ -418,7 +420,7 @@ public class MainWindow : Window
                 { if (code.Text.Trim().Length < 8) throw new InvalidOperationException("Enter your complete Sidekick activation code."); var json = await api.Fetch(new Uri(Service + "activate"), new { token = code.Text.Trim(), device = state.DeviceId, label = "Sidekick Windows PC", model = "Windows-0.3.0" }, null); Accept(json, Protocol.S(json, "token")); }
                 // Favorites survive only when the account is unchanged. Recent items, searches,
                 // progress and all caches are cleared whenever Connect succeeds.
-                var updated = state with { Account = candidate, Favorites = state.Account == candidate ? state.Favorites : new() }; Store.Save(updated); state = updated; cache.Clear(); guideCache.Clear(); recentItems.Clear(); recentSearches.Clear(); progress.Clear(); SaveHistory(); password.Clear(); connecting = false; window.Close(); await Load("TV");
+                var updated = state with { Account = candidate, Favorites = state.Account == candidate ? state.Favorites : new() }; Store.Save(updated); state = updated; unreadable = false; cache.Clear(); guideCache.Clear(); recentItems.Clear(); recentSearches.Clear(); progress.Clear(); SaveHistory(); password.Clear(); connecting = false; window.Close(); await Load("TV");
             }
             catch (InvalidOperationException exception) { note.Text = exception.Message; }
             catch (ApiFailure exception) { note.Text = exception.Status == 409 ? "All device spaces are in use. Release an unused device in your Sidekick account." : "The service did not accept this request. Check your details."; }

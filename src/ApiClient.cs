@@ -46,7 +46,7 @@ public sealed class ApiClient : IDisposable
     public async Task Authenticate(Account account)
     {
         var answer = await Player(account, null);
-        if (!answer.TryGetProperty("user_info", out var user) || S(user, "auth") != "1")
+        if (!answer.TryGetProperty("user_info", out var user) || Field(user, "auth") != "1")
             throw new InvalidOperationException("Your provider did not accept this username and password.");
     }
 
@@ -58,12 +58,12 @@ public sealed class ApiClient : IDisposable
             "Movies" => ("get_vod_categories", "get_vod_streams"),
             _ => ("get_series_categories", "get_series"),
         };
-        var groups = (await Player(account, categories)).EnumerateArray().Select(g => new Group(S(g, "category_id"), S(g, "category_name"))).ToList();
+        var groups = (await Player(account, categories)).EnumerateArray().Select(g => new Group(Field(g, "category_id"), Field(g, "category_name"))).ToList();
         var items = (await Player(account, streams)).EnumerateArray().Select(s => new Item(
-            S(s, kind == "Shows" ? "series_id" : "stream_id"), S(s, "name"), kind, S(s, "category_id"),
-            kind == "TV" ? "ts" : S(s, "container_extension"),
-            Artwork: Artwork(S(s, kind == "Shows" ? "cover" : "stream_icon")),
-            LastModified: Number(S(s, "last_modified")), Added: Number(S(s, "added")))).ToList();
+            Field(s, kind == "Shows" ? "series_id" : "stream_id"), Field(s, "name"), kind, Field(s, "category_id"),
+            kind == "TV" ? "ts" : Field(s, "container_extension"),
+            Artwork: Artwork(Field(s, kind == "Shows" ? "cover" : "stream_icon")),
+            LastModified: Number(Field(s, "last_modified")), Added: Number(Field(s, "added")))).ToList();
         return new(items, groups);
     }
 
@@ -71,8 +71,8 @@ public sealed class ApiClient : IDisposable
     {
         var info = await Player(account, "get_series_info&series_id=" + Uri.EscapeDataString(show.Id));
         return info.GetProperty("episodes").EnumerateObject().SelectMany(season => season.Value.EnumerateArray()).Select(e => new Item(
-            S(e, "id"), S(e, "title"), "Shows", show.Category, S(e, "container_extension"), true,
-            Artwork(e.TryGetProperty("info", out var details) ? S(details, "movie_image") : "") ?? show.Artwork)).ToList();
+            Field(e, "id"), Field(e, "title"), "Shows", show.Category, Field(e, "container_extension"), true,
+            Artwork(e.TryGetProperty("info", out var details) ? Field(details, "movie_image") : "") ?? show.Artwork)).ToList();
     }
 
     /// <summary>
@@ -82,7 +82,7 @@ public sealed class ApiClient : IDisposable
     {
         var epg = await Player(account, "get_short_epg&stream_id=" + Uri.EscapeDataString(channel.Id));
         return epg.GetProperty("epg_listings").EnumerateArray().Select(e => new GuideEntry(
-            Text(S(e, "title")), Text(S(e, "description")), Number(S(e, "start_timestamp")), Number(S(e, "stop_timestamp")))).ToList();
+            Text(Field(e, "title")), Text(Field(e, "description")), Number(Field(e, "start_timestamp")), Number(Field(e, "stop_timestamp")))).ToList();
     }
 
     private static string? Artwork(string address) => address.Length == 0 ? null : address;

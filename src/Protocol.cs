@@ -76,7 +76,7 @@ public static class Protocol
     /// <summary>
     /// A property as a string, whether it is sent as a string or a number; "" where it is missing.
     /// </summary>
-    public static string S(JsonElement json, string name)
+    public static string Field(JsonElement json, string name)
         => json.ValueKind == JsonValueKind.Object && json.TryGetProperty(name, out var value)
             ? value.ValueKind switch { JsonValueKind.String => value.GetString()!, JsonValueKind.Number => value.GetRawText(), _ => "" }
             : "";

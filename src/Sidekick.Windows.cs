@@ -417,7 +417,7 @@ public class MainWindow : Window
                 // Activation is needed only when current access is not allowed. The provider login
                 // is tested first, so a bad login does not take a device space.
                 if (!Protocol.Allowed(state.Access, Protocol.Now))
-                { if (code.Text.Trim().Length < 8) throw new InvalidOperationException("Enter your complete Sidekick activation code."); var json = await api.Fetch(new Uri(Service + "activate"), new { token = code.Text.Trim(), device = state.DeviceId, label = "Sidekick Windows PC", model = "Windows-0.3.0" }, null); Accept(json, Protocol.S(json, "token")); }
+                { if (code.Text.Trim().Length < 8) throw new InvalidOperationException("Enter your complete Sidekick activation code."); var json = await api.Fetch(new Uri(Service + "activate"), new { token = code.Text.Trim(), device = state.DeviceId, label = "Sidekick Windows PC", model = "Windows-0.3.0" }, null); Accept(json, Protocol.Field(json, "token")); }
                 // Favorites survive only when the account is unchanged. Recent items, searches,
                 // progress and all caches are cleared whenever Connect succeeds.
                 var updated = state with { Account = candidate, Favorites = state.Account == candidate ? state.Favorites : new() }; Store.Save(updated); state = updated; unreadable = false; cache.Clear(); guideCache.Clear(); recentItems.Clear(); recentSearches.Clear(); progress.Clear(); SaveHistory(); password.Clear(); connecting = false; window.Close(); await Load("TV");

@@ -62,6 +62,6 @@ public class ProtocolTests
     {
         var json = """{"active":true,"label":"Home PC","expires":2000,"deviceLimit":3,"serverTime":1000,"checkAfter":1100,"offlineUntil":1900,"token":"abc"}""";
         Assert.Equal(new Lease(true, "Home PC", 2000, 3, 1000, 1100, 1900), JsonSerializer.Deserialize<Lease>(json, Protocol.Json));
-        Assert.Equal("abc", Protocol.S(JsonDocument.Parse(json).RootElement, "token"));
+        Assert.Equal("abc", Protocol.Field(JsonDocument.Parse(json).RootElement, "token"));
     }
 }

@@ -169,7 +169,6 @@ public class MainWindow : Window
     if (kind is "Home" or "Search") { if (state.Account is not null) foreach (var content in new[] { "TV", "Movies", "Shows" }) if (refresh || !cache.ContainsKey(content)) cache[content] = await api.Catalog(state.Account, content); RenderDiscovery(); return; }
         foreach (UIElement ordinary in body.Children) if (ordinary != discovery && Grid.GetRow(ordinary) is > 0 and < 4) ordinary.Visibility = Visibility.Visible;
         if (kind == "My list") { current = state.Favorites; category.ItemsSource = new[] { new Group("", "All categories") }; category.SelectedIndex = 0; Filter(); return; }
-        foreach (UIElement ordinary in body.Children) if (ordinary != discovery && Grid.GetRow(ordinary) is > 0 and < 4) ordinary.Visibility = Visibility.Visible;
         detailTitle.Text = title.Text; detailText.Text = kind == "TV" ? "Select a channel to see its program information." : "Select an item to watch or explore episodes."; if (state.Account is null) { status.Text = "Connect your provider in Settings. No content is included."; return; }
         // A refresh drops this kind's catalog and every cached guide, so now/next is refetched as
         // well.

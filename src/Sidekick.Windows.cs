@@ -352,7 +352,7 @@ public class MainWindow : Window
         {
             var json = await api.Fetch(
                 new Uri(Service + "check?token=" + Uri.EscapeDataString(state.Access.Token)),
-                new object { },
+                new object(),
                 null);
 
             Accept(json, state.Access.Token);

@@ -247,7 +247,7 @@ public class MainWindow : Window
     private async Task<List<GuideEntry>> Guide(Item item)
     {
         var account = state.Account; if (account is null) return new();
-        // Cached guide entries are reused for 120 of Protocol.Now's units. The check is repeated
+        // Cached guide entries are reused for 120 seconds. The check is repeated
         // after the gate is acquired, so requests that queued for the same channel reuse the first
         // fetch.
         if (guideCache.TryGetValue(item.Id, out var cached) && Protocol.Now - cached.loadedAt < 120) return cached.entries;
